@@ -315,7 +315,7 @@ namespace DalsaLio
                 LogError(sender, e);
         }
 
-        private static decimal VersionToDecimal(string versionNumber)
+        internal static decimal VersionToDecimal(string versionNumber)
         {
             versionNumber = versionNumber.Substring(0,versionNumber.IndexOf(".",versionNumber.IndexOf(".")+1));
             return decimal.Parse(versionNumber, new CultureInfo("en-us").NumberFormat );
@@ -374,6 +374,8 @@ namespace DalsaLio
                     // and not by the EntityConnection after the call has been completed.
                     // But the effects are that we can't trace the call to .Disapose on the underlying connection,
                     // so we need to clean up in another way.
+                    lock (_activeProfilersLock)
+                        _activeProfilers.Remove(_connection);
                     _connection = null;
                     _oc = null;
                     _currentFrame = null;
@@ -553,13 +555,14 @@ namespace DalsaLio
 
         #region Query profiling methods
         /// <summary>
-        /// One InfoMessage can hold several statistics lines. Each CRLF-separated line is parsed on
-        /// its own, and empty lines are dropped.
+        /// One InfoMessage can hold several statistics messages. Each CRLF-separated line of each
+        /// message is parsed on its own, and empty lines are dropped.
         /// </summary>
         private void Connection_InfoMessage(object sender, SqlInfoMessageEventArgs e)
         {
             string[] terminator = new string[] { "\r\n" };
-            foreach (string line in e.Message.Split(terminator, StringSplitOptions.RemoveEmptyEntries ) )
+            foreach (SqlError error in e.Errors)
+            foreach (string line in error.Message.Split(terminator, StringSplitOptions.RemoveEmptyEntries ) )
             {
                 ParseMessage( line.Trim() );
             }
