@@ -562,9 +562,11 @@ namespace DalsaLio
         {
             string[] terminator = new string[] { "\r\n" };
             foreach (SqlError error in e.Errors)
-            foreach (string line in error.Message.Split(terminator, StringSplitOptions.RemoveEmptyEntries ) )
             {
-                ParseMessage( line.Trim() );
+                foreach (string line in error.Message.Split(terminator, StringSplitOptions.RemoveEmptyEntries ) )
+                {
+                    ParseMessage( line.Trim() );
+                }
             }
         }
 

@@ -14,10 +14,7 @@ namespace DalsaLio
     {
         private static XmlSerializer _serializer = new XmlSerializer(typeof(QueryInformation));
 
-        /// <summary>
-        /// A synchronous write throws to the caller; a failed background write raises the
-        /// frame's LogError.
-        /// </summary>
+        // A synchronous write throws to the caller; a failed background write raises LogError.
         internal static void Serialize(QueryInformation frame, string outputPath, bool asyncLogging, bool compressionEnabled)
         {
             if (!asyncLogging)

@@ -131,13 +131,6 @@ namespace EFProviderWrapperToolkit
         {
             WrappedConnection.Open();
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                WrappedConnection.Dispose();
-            base.Dispose(disposing);
-        }
     }
 
     /// <summary>

@@ -76,46 +76,28 @@ namespace SqlServer
 
         private void Serve()
         {
+            BinaryReader input = new BinaryReader(_stream);
+            MemoryStream message = new MemoryStream();
             try
             {
-                using (_stream)
+                for (byte[] header = input.ReadBytes(8); header.Length == 8; header = input.ReadBytes(8))
                 {
-                    byte[] header = new byte[8];
-                    while (Read(header))
+                    if ((header[1] & 0x08) != 0)
+                        _statistics.Clear();
+                    byte[] body = input.ReadBytes((header[2] << 8 | header[3]) - 8);
+                    message.Write(body, 0, body.Length);
+                    if ((header[1] & 0x01) != 0)
                     {
-                        MemoryStream message = new MemoryStream();
-                        int type = header[0];
-                        if ((header[1] & 0x08) != 0)
-                            _statistics.Clear();
-                        while (true)
-                        {
-                            byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
-                            Read(body);
-                            message.Write(body, 0, body.Length);
-                            if ((header[1] & 0x01) != 0 || !Read(header))
-                                break;
-                        }
-                        Answer(type, message.ToArray());
+                        Answer(header[0], message.ToArray());
                         Flush();
+                        message.SetLength(0);
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
             }
-        }
-
-        private bool Read(byte[] data)
-        {
-            int read = 0;
-            while (read < data.Length)
-            {
-                int count = _stream.Read(data, read, data.Length - read);
-                if (count == 0)
-                    return false;
-                read += count;
-            }
-            return true;
+            _stream.Close();
         }
 
         private void Flush()
@@ -139,7 +121,7 @@ namespace SqlServer
             while (offset < data.Length);
         }
 
-        private void Answer(int type, byte[] message)
+        private void Answer(byte type, byte[] message)
         {
             if (type == 0x12)
             {
@@ -200,40 +182,21 @@ namespace SqlServer
                     int length = m[p + 1];
                     p += 2;
                     if (length > 0)
-                        value = length == 8 ? BitConverter.ToInt64(m, p) : length == 4 ? BitConverter.ToInt32(m, p) : length == 2 ? BitConverter.ToInt16(m, p) : (object)m[p];
+                        value = length == 8 ? BitConverter.ToInt64(m, p) : (object)BitConverter.ToInt32(m, p);
                     p += length;
                 }
-                else if (type == 0x63)
+                else if (type == 0xE7 && BitConverter.ToUInt16(m, p) != 0xFFFF)
                 {
-                    int length = BitConverter.ToInt32(m, p + 9);
-                    p += 13;
-                    if (length >= 0)
+                    int length = BitConverter.ToUInt16(m, p + 7);
+                    p += 9;
+                    if (length != 0xFFFF)
+                    {
                         value = Encoding.Unicode.GetString(m, p, length);
-                    p += Math.Max(length, 0);
-                }
-                else if (type == 0xE7)
-                {
-                    bool plp = BitConverter.ToUInt16(m, p) == 0xFFFF;
-                    p += 7;
-                    MemoryStream text = new MemoryStream();
-                    long length = plp ? BitConverter.ToInt64(m, p) : BitConverter.ToUInt16(m, p);
-                    p += plp ? 8 : 2;
-                    if (!plp && length != 0xFFFF)
-                    {
-                        text.Write(m, p, (int)length);
-                        p += (int)length;
+                        p += length;
                     }
-                    else if (plp && length != -1)
-                    {
-                        for (int chunk; (chunk = BitConverter.ToInt32(m, p)) > 0; p += 4 + chunk)
-                            text.Write(m, p + 4, chunk);
-                        p += 4;
-                    }
-                    if (length != -1 && length != 0xFFFF)
-                        value = Encoding.Unicode.GetString(text.ToArray());
                 }
                 else
-                    throw new IOException("parameter type " + type + " is not supported");
+                    throw new NotSupportedException("parameter type " + type + " is not supported");
 
                 if (index == 0)
                     statement = (string)value;
@@ -245,7 +208,7 @@ namespace SqlServer
 
         private void Execute(string batch, Dictionary<string, object> parameters)
         {
-            List<string> statements = Split(batch);
+            List<string> statements = Regex.Split(batch, ";(?=(?:[^']*'[^']*')*[^']*$)").Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
             for (int i = 0; i < statements.Count; i++)
             {
                 int more = i < statements.Count - 1 ? 1 : 0;
@@ -266,36 +229,13 @@ namespace SqlServer
                 }
                 catch (SqliteException exception)
                 {
-                    Message(0xAA, 50000, 16, exception.Message);
+                    Message(0xAA, 16, exception.Message);
                     Done(0x02, 0, 0);
                     return;
                 }
             }
             if (statements.Count == 0)
                 Done(0, 0, 0);
-        }
-
-        private static List<string> Split(string batch)
-        {
-            List<string> statements = new List<string>();
-            char quote = '\0';
-            int start = 0;
-            for (int i = 0; i <= batch.Length; i++)
-            {
-                char c = i < batch.Length ? batch[i] : ';';
-                if (quote != '\0')
-                    quote = c == quote ? '\0' : quote;
-                else if (c == '\'' || c == '"')
-                    quote = c;
-                else if (c == ';')
-                {
-                    string statement = batch.Substring(start, i - start).Trim();
-                    if (statement.Length > 0)
-                        statements.Add(statement);
-                    start = i + 1;
-                }
-            }
-            return statements;
         }
 
         private void Run(string sql, Dictionary<string, object> parameters, int more)
@@ -327,7 +267,7 @@ namespace SqlServer
             using (SqliteDataReader reader = Command(sql, parameters).ExecuteReader())
             {
                 if (_statistics.Contains("TIME"))
-                    Message(0xAB, 0, 0, "SQL Server parse and compile time: \n   CPU time = 0 ms, elapsed time = " + watch.ElapsedMilliseconds + " ms.");
+                    Message(0xAB, 0, "SQL Server parse and compile time: \n   CPU time = 0 ms, elapsed time = " + watch.ElapsedMilliseconds + " ms.");
                 watch.Restart();
                 if (reader.FieldCount > 0)
                 {
@@ -351,11 +291,11 @@ namespace SqlServer
                 else
                     rows = Math.Max(reader.RecordsAffected, 0);
                 if (_statistics.Contains("TIME"))
-                    Message(0xAB, 0, 0, "SQL Server Execution Times:\n   CPU time = 0 ms,  elapsed time = " + watch.ElapsedMilliseconds + " ms.");
+                    Message(0xAB, 0, "SQL Server Execution Times:\n   CPU time = 0 ms,  elapsed time = " + watch.ElapsedMilliseconds + " ms.");
                 if (_statistics.Contains("IO"))
                 {
                     foreach (string table in tables)
-                        Message(0xAB, 3615, 0, "Table '" + table + "'. Scan count 1, logical reads " + rows + ", physical reads 0, read-ahead reads 0, lob logical reads 0, lob physical reads 0, lob read-ahead reads 0.");
+                        Message(0xAB, 0, "Table '" + table + "'. Scan count 1, logical reads " + rows + ", physical reads 0, read-ahead reads 0, lob logical reads 0, lob physical reads 0, lob read-ahead reads 0.");
                 }
             }
 
@@ -435,11 +375,11 @@ namespace SqlServer
         /// <summary>
         /// INFO (0xAB) or ERROR (0xAA); SqlClient raises messages of class 0 as InfoMessage.
         /// </summary>
-        private void Message(byte token, int number, byte severity, string text)
+        private void Message(byte token, byte severity, string text)
         {
             _out.Write(token);
             _out.Write((short)(14 + text.Length * 2));
-            _out.Write(number);
+            _out.Write(0);
             _out.Write((byte)1);
             _out.Write(severity);
             _out.Write((short)text.Length);
