@@ -220,9 +220,10 @@ namespace EFProviderWrapperToolkit
             List<XmlReader> csdl = new List<XmlReader>(), ssdl = new List<XmlReader>(), msl = new List<XmlReader>();
             foreach (string path in builder.Metadata.Split('|'))
             {
+                string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.Trim());
                 XmlDocument document = new XmlDocument();
-                document.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.Trim()));
-                string extension = Path.GetExtension(path.Trim()).ToLowerInvariant();
+                document.Load(file);
+                string extension = Path.GetExtension(file).ToLowerInvariant();
                 if (extension == ".ssdl")
                 {
                     foreach (string wrapperName in wrapperProviderNames)

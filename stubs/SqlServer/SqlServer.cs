@@ -243,7 +243,6 @@ namespace SqlServer
             Dictionary<string, string> aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (Match from in Regex.Matches(sql, @"\b(?:FROM|JOIN|UPDATE|INTO)\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(?:\s+(?:AS\s+)?\[?(\w+)\]?)?", RegexOptions.IgnoreCase))
             {
-                aliases[from.Groups[1].Value] = from.Groups[1].Value;
                 if (from.Groups[2].Success)
                     aliases[from.Groups[2].Value] = from.Groups[1].Value;
             }
