@@ -183,7 +183,10 @@ namespace DalsaLio
                         _filterRequiresExecutionPlan = true;
 
                         if (executionPlanMode == ExecutionPlanMode.None)
+                        {
+                            DetachProfiler();
                             throw new FilterRequiresExecutionPlanException(); // Can't run the profiler!
+                        }
 
                         break; // We're only interested in one UsesExecutionPlanDataAttribute -instance, if more than one
                     }
@@ -358,11 +361,12 @@ namespace DalsaLio
 
                 try
                 {
-                    // _messageEventHandler is only set when the connection is an
+                    // Both handlers are only set when the connection is an
                     // EFTracingConnection, so the cast holds whenever this branch runs.
                     if (_connection != null && _messageEventHandler != null)
                     {
                         ((EFTracingConnection)_connection).InfoMessage -= _messageEventHandler;
+                        ((EFTracingConnection)_connection).GotSPIDVersion -= _gotSPIDEventHandler;
                         _messageEventHandler = null;
                     }
                 }
@@ -478,9 +482,9 @@ namespace DalsaLio
             {
                 object value = p.Value;
                 // Binary values are written as hex; bytes 0x0A and 0xFF become "0x0AFF".
-                if (value is SqlBinary)
+                if (value is byte[])
                 {
-                    SqlBinary b = (SqlBinary)value;
+                    SqlBinary b = (byte[])value;
                     StringBuilder hexString = new StringBuilder("0x");
                     foreach (byte hexByte in b.Value)
                     {
@@ -576,9 +580,9 @@ namespace DalsaLio
         }
 
         /// <summary>
-        /// Replaces the session data, which is copied into every frame created from now on, and
-        /// also adds it to the current frame. A ready frame is written first so the data lands on
-        /// the next query rather than the finished one.
+        /// Adds the data to the current frame; with sessionLevel it also replaces the session data,
+        /// which is copied into every frame created from now on. A ready frame is written first so
+        /// the data lands on the next query rather than the finished one.
         /// </summary>
         public void AddCustomProfilerData(string data, bool sessionLevel)
         {
@@ -586,7 +590,8 @@ namespace DalsaLio
             if (CurrentFrame.ReadyForSerialization)
                 SerializeFrame(); // since we're not starting a new query, we will serialize the current session and continue... 
 
-            ProfilerSessionCustomData = data;
+            if (sessionLevel)
+                ProfilerSessionCustomData = data;
             CurrentFrame.AddCustomData(data);
         }
 

@@ -185,11 +185,12 @@ namespace Tests
             using (ShopEntities context = Context())
             {
                 EFProfiler profiler = new EFProfiler(context, _folder, null, ExecutionPlanMode.None, false);
+                profiler.AddCustomProfilerData("user", true);
                 profiler.AddCustomProfilerData("checkout");
                 Query(context);
                 Query(context);
             }
-            Assert.Equal(new[] { "checkout", "checkout" }, Frames().Select(f => f["CustomData"].InnerText));
+            Assert.Equal(new[] { "usercheckout", "user" }, Frames().Select(f => f["CustomData"].InnerText));
         }
 
         [Fact]
@@ -206,6 +207,7 @@ namespace Tests
                 Query(context);
                 context.Connection.Close();
                 Assert.Single(Frames());
+                Assert.Throws<FilterRequiresExecutionPlanException>(() => new EFProfiler(context, _folder, new PlanFilter(), ExecutionPlanMode.None, false));
                 new EFProfiler(context, _folder, null, ExecutionPlanMode.None, false).Dispose();
             }
         }
