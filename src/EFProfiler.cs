@@ -484,9 +484,9 @@ namespace DalsaLio
                 // Binary values are written as hex; bytes 0x0A and 0xFF become "0x0AFF".
                 if (value is byte[])
                 {
-                    SqlBinary b = (byte[])value;
+                    byte[] b = (byte[])value;
                     StringBuilder hexString = new StringBuilder("0x");
-                    foreach (byte hexByte in b.Value)
+                    foreach (byte hexByte in b)
                     {
                         hexString.Append(hexByte.ToString("X2"));
                     }
