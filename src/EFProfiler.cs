@@ -325,19 +325,19 @@ namespace DalsaLio
         }
 
 
-        private string GetConnectionString(SqlConnection _connection)
+        private string GetConnectionString(SqlConnection connection)
         {
             string connectionString = null;
             try
             {
-                PropertyInfo propertyInfo = _connection.GetType().GetProperty("UserConnectionOptions", BindingFlags.Instance | BindingFlags.NonPublic);
-                object value = propertyInfo.GetValue(_connection, null );
-                MethodInfo uci = value.GetType().GetMethod("UsersConnectionString", BindingFlags.Instance | BindingFlags.Public);
-                connectionString = (string)uci.Invoke(value, new object[] { false });
+                PropertyInfo propertyInfo = connection.GetType().GetProperty("UserConnectionOptions", BindingFlags.Instance | BindingFlags.NonPublic);
+                object value = propertyInfo.GetValue(connection, null );
+                MethodInfo usersConnectionString = value.GetType().GetMethod("UsersConnectionString", BindingFlags.Instance | BindingFlags.Public);
+                connectionString = (string)usersConnectionString.Invoke(value, new object[] { false });
             }
             catch
             {
-                connectionString = _connection.ConnectionString;
+                connectionString = connection.ConnectionString;
             }
             return connectionString;
         }
