@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Reflection;
 using System.Transactions;
-using System.Data.SqlTypes;
 using System.Text.RegularExpressions;
 using System.Globalization;
 using System.Xml;
@@ -484,9 +483,8 @@ namespace DalsaLio
                 // Binary values are written as hex; bytes 0x0A and 0xFF become "0x0AFF".
                 if (value is byte[])
                 {
-                    byte[] b = (byte[])value;
                     StringBuilder hexString = new StringBuilder("0x");
-                    foreach (byte hexByte in b)
+                    foreach (byte hexByte in (byte[])value)
                     {
                         hexString.Append(hexByte.ToString("X2"));
                     }
