@@ -164,35 +164,35 @@ namespace SqlServer
         /// <summary>
         /// sp_executesql: the first parameter is the statement, the second declares the others.
         /// </summary>
-        private void ExecuteRpc(byte[] m)
+        private void ExecuteRpc(byte[] message)
         {
-            int p = BitConverter.ToInt32(m, 0);
-            int nameLength = BitConverter.ToUInt16(m, p);
-            p += 4 + (nameLength == 0xFFFF ? 2 : nameLength * 2);
+            int position = BitConverter.ToInt32(message, 0);
+            int nameLength = BitConverter.ToUInt16(message, position);
+            position += 4 + (nameLength == 0xFFFF ? 2 : nameLength * 2);
             string statement = null;
             Dictionary<string, object> parameters = new Dictionary<string, object>();
-            for (int index = 0; p < m.Length; index++)
+            for (int index = 0; position < message.Length; index++)
             {
-                string name = Encoding.Unicode.GetString(m, p + 1, m[p] * 2);
-                p += 2 + m[p] * 2;
-                byte type = m[p++];
+                string name = Encoding.Unicode.GetString(message, position + 1, message[position] * 2);
+                position += 2 + message[position] * 2;
+                byte type = message[position++];
                 object value = null;
                 if (type == 0x26)
                 {
-                    int length = m[p + 1];
-                    p += 2;
+                    int length = message[position + 1];
+                    position += 2;
                     if (length > 0)
-                        value = length == 8 ? BitConverter.ToInt64(m, p) : (object)BitConverter.ToInt32(m, p);
-                    p += length;
+                        value = length == 8 ? BitConverter.ToInt64(message, position) : (object)BitConverter.ToInt32(message, position);
+                    position += length;
                 }
-                else if (type == 0xE7 && BitConverter.ToUInt16(m, p) != 0xFFFF)
+                else if (type == 0xE7 && BitConverter.ToUInt16(message, position) != 0xFFFF)
                 {
-                    int length = BitConverter.ToUInt16(m, p + 7);
-                    p += 9;
+                    int length = BitConverter.ToUInt16(message, position + 7);
+                    position += 9;
                     if (length != 0xFFFF)
                     {
-                        value = Encoding.Unicode.GetString(m, p, length);
-                        p += length;
+                        value = Encoding.Unicode.GetString(message, position, length);
+                        position += length;
                     }
                 }
                 else
