@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The jobs, run as a caller joins the library: the example's model over the SQL Server stand-in.
+    /// The library run as a caller joins it: the example's model over the SQL Server stand-in.
     /// </summary>
     public class ProfilerTests
     {
