@@ -83,9 +83,19 @@ namespace Tests
                 Query(context);
                 Query(context);
             }
-            for (int i = 0; i < 50 && Frames().Count < 2; i++)
+            // A background write holds its file open; reading it then throws IOException.
+            List<XmlElement> frames = new List<XmlElement>();
+            for (int i = 0; i < 50 && frames.Count < 2; i++)
+            {
                 Thread.Sleep(100);
-            List<XmlElement> frames = Frames();
+                try
+                {
+                    frames = Frames();
+                }
+                catch (IOException)
+                {
+                }
+            }
             Assert.Equal(2, frames.Count);
             XmlElement frame = frames[0];
             Assert.Contains("FROM [dbo].[Customers]", frame["SQLQuery"].InnerText);
